@@ -64,7 +64,7 @@ namespace Plugin.Sdk.Services
 
             public string Value { get; }
 
-            public DateTime CreatedAt { get; }
+            [Newtonsoft.Json.JsonProperty] public DateTime CreatedAt { get; private set; }
 
             public DateTime LastAccessedAt { get; set; }
 
