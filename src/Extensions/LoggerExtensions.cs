@@ -8,13 +8,9 @@ namespace Plugin.Sdk.Extensions
     public static class LoggerExtensions
     {
         /// <summary>
-        /// Имя свойства, по которому приемник отчетов об ошибках (Sentry) пропускает событие
+        /// Логгер, события которого помечены свойством WithoutSentry = true: приемник отчетов об ошибках
+        /// (Sentry) может их пропустить, остальные приемники пишут их как обычно
         /// </summary>
-        public const string WithoutSentryProperty = "WithoutSentry";
-
-        /// <summary>
-        /// Логгер, события которого не отправляются в Sentry, но пишутся в остальные приемники
-        /// </summary>
-        public static ILogger WithoutSentry(this ILogger logger) => logger.ForContext(WithoutSentryProperty, true);
+        public static ILogger WithoutSentry(this ILogger logger) => logger.ForContext("WithoutSentry", true);
     }
 }

@@ -28,16 +28,16 @@ namespace Plugin.Sdk.Tests
         public void SweepRemovesIdleSlidingAndOldAbsoluteEntries()
         {
             using var front = new FrontHost();
-            var twoSeconds = TimeSpan.FromSeconds(2);
-            front.ExternalData.SetCustomData("absolute", "a", cacheExpiration: new() { CacheExpiration = twoSeconds, UseSlidingExpiration = false });
-            front.ExternalData.SetCustomData("slidingRead", "b", cacheExpiration: new() { CacheExpiration = twoSeconds });
-            front.ExternalData.SetCustomData("slidingIdle", "c", cacheExpiration: new() { CacheExpiration = twoSeconds });
+            var expiry = TimeSpan.FromSeconds(1.5);
+            front.ExternalData.SetCustomData("absolute", "a", cacheExpiration: new() { CacheExpiration = expiry, UseSlidingExpiration = false });
+            front.ExternalData.SetCustomData("slidingRead", "b", cacheExpiration: new() { CacheExpiration = expiry });
+            front.ExternalData.SetCustomData("slidingIdle", "c", cacheExpiration: new() { CacheExpiration = expiry });
             front.ExternalData.SetCustomData("long", "d");
 
-            Thread.Sleep(1200);
+            Thread.Sleep(1000);
             front.ExternalData.TryGetCustomData("absolute");
             front.ExternalData.TryGetCustomData("slidingRead");
-            Thread.Sleep(1200);
+            Thread.Sleep(600);
             // A new start sweeps at once.
             front.Restart();
 
