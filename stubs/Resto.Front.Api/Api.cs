@@ -6,7 +6,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 
 namespace Resto.Front.Api
@@ -95,12 +94,7 @@ namespace Resto.Front.Api.Extensions
     {
         private readonly List<Func<TRequest, TResult>> _handlers = new();
 
-        public IDisposable Subscribe(Func<TRequest, TResult> handler)
-        {
-            lock (_handlers)
-                _handlers.Add(handler);
-            return Disposable.Create(() => { lock (_handlers) _handlers.Remove(handler); });
-        }
+        public IDisposable Subscribe(Func<TRequest, TResult> handler) => OperationService.Register(_handlers, handler);
     }
 }
 

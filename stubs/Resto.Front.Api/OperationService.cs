@@ -137,7 +137,8 @@ namespace Resto.Front.Api
                 ? throw new EntityNotFoundException($"Order {order.Id} not found")
                 : $"{order.Id}/{key}";
 
-        private static IDisposable Register<T>(List<T> registered, T item)
+        /// <summary>Adds the item; disposing the result removes it.</summary>
+        internal static IDisposable Register<T>(List<T> registered, T item)
         {
             lock (registered)
                 registered.Add(item);
