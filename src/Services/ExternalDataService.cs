@@ -284,8 +284,7 @@ namespace Plugin.Sdk.Services
                     {
                         if (order is null)
                         {
-                            _logger.Information("[{ServiceName}] Данные по ключу {Key} не будут положены в память заказа {Id} так как он не был найден.", nameof(ExternalDataService), retryData.Key, retryData.OrderId);
-                            _retryQueue.RemoveAt(i);
+                            _logger.Debug("[{ServiceName}] Заказ {Id} пока не найден, данные по ключу {Key} будут положены в его память при следующей попытке.", nameof(ExternalDataService), retryData.OrderId, retryData.Key);
                             continue;
                         }
 
@@ -310,7 +309,7 @@ namespace Plugin.Sdk.Services
                         _retryQueue.RemoveAt(i);                        
                     } catch (ConstraintViolationException cex) {
                         // A constraint violation leaves the item in the queue, so it is retried
-                        // and logged every second until the order goes away.
+                        // and logged every second until the order is deleted.
                         _logger.WithoutSentry().Error(cex, "[{ServiceName}] Не удалось положить данные по ключу {Key} в память заказа [{Num}:{Id}]", nameof(ExternalDataService), retryData.Key, order?.Number, order?.Id);
                     }
                     catch (EntityAlreadyInUseException) { }

@@ -54,6 +54,7 @@ namespace Plugin.Sdk.Tests
             var order = new Order(1);
 
             front.ExternalData.SetOrderExternalData("key", "value", order);
+            Thread.Sleep(1500);
             front.Operations.AddOrder(order);
 
             Assert.True(FrontHost.WaitUntil(() => front.Operations.TryGetOrderExternalDataByKey(order, "key") == "value"));
