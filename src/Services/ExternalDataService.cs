@@ -77,14 +77,14 @@ namespace Plugin.Sdk.Services
 
         private readonly object _externalDataLock = new();
         private readonly object _customDataLock = new();
-        private readonly IDisposable _сustomDataCleanerSub;
+        private readonly IDisposable _customDataCleanerSub;
 
         private readonly IOperationService _operationService;
         private readonly ICredentials _credentials;
         private readonly IAppCache _appCache;
         private readonly ILogger _logger;
         private readonly Timer _retryTimer;
-        private readonly Timer _customDataExpiratonTimer;
+        private readonly Timer _customDataExpirationTimer;
 
         /// <summary>
         /// Настройки по умолчанию для ExternalDataService
@@ -110,8 +110,8 @@ namespace Plugin.Sdk.Services
             // or missing when SetOrderExternalData was called.
             _retryTimer = new(RetrySetExternalData, null, TimeSpan.Zero, TimeSpan.FromSeconds(1));
             // Sweeps expired CustomData entries every minute, starting at once.
-            _customDataExpiratonTimer = new(CustomDataExpirationCheck, null, TimeSpan.Zero, TimeSpan.FromMinutes(1));
-            _сustomDataCleanerSub = notificationService.BeforeCustomDataClear.Subscribe(OnCleanCustomData);
+            _customDataExpirationTimer = new(CustomDataExpirationCheck, null, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+            _customDataCleanerSub = notificationService.BeforeCustomDataClear.Subscribe(OnCleanCustomData);
         }
 
         /// <inheritdoc />
@@ -392,8 +392,8 @@ namespace Plugin.Sdk.Services
             // The timers are disposed before the subscription, which stops the retry and sweep
             // callbacks.
             _retryTimer?.Dispose();
-            _customDataExpiratonTimer?.Dispose();
-            _сustomDataCleanerSub?.Dispose();
+            _customDataExpirationTimer?.Dispose();
+            _customDataCleanerSub?.Dispose();
         }
     }
 }
