@@ -82,13 +82,11 @@ namespace Plugin.Sdk.Services
                         if (string.IsNullOrEmpty(product.Number))
                             continue;
 
-                        string cleanNumber = product.Number;
-
                         // On duplicate numbers the first active product wins. totalProcessed
                         // counts only the stored entries, so it always equals res.Count.
-                        if (!res.ContainsKey(cleanNumber))
+                        if (!res.ContainsKey(product.Number))
                         {
-                            res[cleanNumber] = product.Id;
+                            res[product.Number] = product.Id;
                             totalProcessed++;
                         }
                     }
